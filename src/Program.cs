@@ -319,7 +319,7 @@ internal static class Program
             catch (InvalidDataException) { rejected = true; }
             if (!rejected) throw new Exception();
             string url = WebResultUrl(Assess(Fixture(8, true, 0)), DateTime.UtcNow);
-            string encoded = url.Substring(url.IndexOf("#solvenix-check=") + 11).Replace('-', '+').Replace('_', '/');
+            string encoded = url.Substring(url.IndexOf("#solvenix-check=") + 16).Replace('-', '+').Replace('_', '/');
             encoded = encoded.PadRight((encoded.Length + 3) / 4 * 4, '=');
             var message = Json.Deserialize<Dictionary<string, object>>(Encoding.UTF8.GetString(Convert.FromBase64String(encoded)));
             // The decoded link must hold exactly the nine summary keys and none of the raw report
@@ -351,7 +351,7 @@ internal static class Program
             ((Dictionary<string,object>)Items(named, "Checks")[0])["Completed"] = true;
             if (!InstalledInventoryComplete(named)) throw new Exception();
             string namedUrl = WebResultUrl(Assess(Fixture(8, true, 0)), DateTime.UtcNow, named);
-            string namedData = namedUrl.Substring(namedUrl.IndexOf("#solvenix-check=") + 11).Replace('-', '+').Replace('_', '/');
+            string namedData = namedUrl.Substring(namedUrl.IndexOf("#solvenix-check=") + 16).Replace('-', '+').Replace('_', '/');
             namedData = namedData.PadRight((namedData.Length + 3) / 4 * 4, '=');
             string namedJson = Encoding.UTF8.GetString(Convert.FromBase64String(namedData));
             if (!namedJson.Contains("TeamViewer") || namedJson.Contains("USER_PRIVATE_PATH") || namedJson.Contains("Evidence") || namedUrl.Length > 1900) throw new Exception();
@@ -362,7 +362,7 @@ internal static class Program
             named["Indicators"] = manyPrograms.ToArray();
             string boundedUrl = WebResultUrl(Assess(Fixture(8, true, 0)), DateTime.UtcNow, named);
             if (boundedUrl.Length > 1900) throw new Exception();
-            string boundedData = boundedUrl.Substring(boundedUrl.IndexOf("#solvenix-check=") + 11).Replace('-', '+').Replace('_', '/');
+            string boundedData = boundedUrl.Substring(boundedUrl.IndexOf("#solvenix-check=") + 16).Replace('-', '+').Replace('_', '/');
             boundedData = boundedData.PadRight((boundedData.Length + 3) / 4 * 4, '=');
             var boundedMessage = Json.Deserialize<Dictionary<string,object>>(Encoding.UTF8.GetString(Convert.FromBase64String(boundedData)));
             if (Convert.ToInt32(boundedMessage["programCount"]) != 80 || Items(boundedMessage, "programs").Length >= 80) throw new Exception();
