@@ -16,7 +16,7 @@ $env:ProgramData = if ($Machine.ProgramData) { Join-Path $machineFolder $Machine
 function Get-ItemProperty
 {
     [CmdletBinding()]
-    param([Parameter(Position = 0)][string]$Path, [Parameter(Position = 1)][string[]]$Name)
+    param([Parameter(Position = 0)][string]$Path)
     if ($Path -notmatch '^(HKLM|HKCU):\\') { return Microsoft.PowerShell.Management\Get-ItemProperty @PSBoundParameters }
     if ($null -eq $Machine.Registry) { throw (New-Object System.Security.SecurityException 'Requested registry access is not allowed.') }
     $keys = @($Machine.Registry.PSObject.Properties)
