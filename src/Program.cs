@@ -128,13 +128,12 @@ internal static class Program
         using (Stream stream = Assembly.GetExecutingAssembly().GetManifestResourceStream("Checks.ps1"))
         using (var reader = new StreamReader(stream, Encoding.UTF8)) script = reader.ReadToEnd();
         string powershell = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.System), "WindowsPowerShell\\v1.0\\powershell.exe");
-        // -EncodedCommand expects Base64 of UTF-16LE text, which is why Encoding.Unicode is used.
-        var psi = new ProcessStartInfo(powershell, "-NoLogo -NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script)))
+        var psi = new ProcessStartInfo(powershell)
         { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true, StandardOutputEncoding = Encoding.UTF8 };
         // The prefix makes PowerShell write UTF-8 without a byte-order mark, matching
-        // StandardOutputEncoding, so non-ASCII program names survive. Arguments are rebuilt on the
-        // next line so the encoded command includes this prefix.
+        // StandardOutputEncoding, so non-ASCII program names survive.
         script = "[Console]::OutputEncoding = New-Object System.Text.UTF8Encoding($false)\n" + script;
+        // -EncodedCommand expects Base64 of UTF-16LE text, which is why Encoding.Unicode is used.
         psi.Arguments = "-NoLogo -NoProfile -NonInteractive -EncodedCommand " + Convert.ToBase64String(Encoding.Unicode.GetBytes(script));
         using (Process process = Process.Start(psi))
         {
